@@ -1,0 +1,11 @@
+namespace TelemetryWrapper.TelemetryBackend
+{
+	/// <summary>
+	/// support agent of different type
+	/// </summary>
+	public enum AgentEnum
+	{ 
+		DAWS,
+        PLATINUM
+	}
+}
