@@ -1,3 +1,4 @@
+using log;
 using Torritix.Pla.P1.MessageClient;
 using System;
 using System.Collections.Generic;
@@ -234,7 +235,7 @@ namespace TelemetryWrapper.PlatinumWrapper
             currentData.ReleaseMultiTriad(currentData.EventValue);
             currentData.EventValueInternal = currentData.ConvertToInternalKVList();
             result = DumpSingleEvent(currentData, dumpFileName);
-            AccountUtils.AddFullControlToUser(dumpFileName, WindowsIdentity.GetCurrent().User);
+            AccountUtils.AddFullControlToUser(dumpFileName, WindowsIdentity.GetCurrent());
             LogWrapper.Logger.Debug(String.Format("PlatinumHelper.Dump() CurrentDataEvent: {0} {1} {2} dump {3}", currentData.ApplicationName, currentData.EventName, currentData.EventType, result));
             result = this._eventQueue.Enqueue(currentData);
 
@@ -462,7 +463,7 @@ namespace TelemetryWrapper.PlatinumWrapper
             if (string.IsNullOrEmpty(evetPath)) return bResult;
             try
             {
-                if (!System.IO.Directory.Exists(evetPath))
+                if (System.IO.Directory.Exists(evetPath))
                 {
                     this._eventFolder = evetPath;
                 }

@@ -1,3 +1,4 @@
+using log;
 using System;
 using System.Collections.Generic;
 using TelemetryWrapper.CoreData;

@@ -6,6 +6,7 @@ namespace TelemetryWrapper.TelemetryBackend
 	public enum AgentEnum
 	{ 
 		DAWS,
-        PLATINUM
+        PLATINUM,
+        NONE
 	}
 }
