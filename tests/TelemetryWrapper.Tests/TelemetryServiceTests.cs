@@ -89,10 +89,9 @@ namespace TelemetryWrapper.Tests
         public void T07_RefusedPostsAreReportedAndKept()
         {
             _telemetry.UpdateProxy(new ProxyTo(_fixture.Refusing.Port));
-            Assert.False(_telemetry.DirectSendEvent(new LaunchEvent { User = "refusedDirect" }));
-
             var refused = new LaunchEvent { User = "refused" };
             Assert.True(_telemetry.AddEvent(refused));
+            Assert.False(_telemetry.DirectSendEvent(new LaunchEvent { User = "refusedDirect" }));
             Assert.True(_fixture.Refusing.Received("refused, wrong api key: EventName=Launch"));
             Assert.True(_fixture.Refusing.Received("user=refused "));
             Assert.True(TelemetryFixture.WaitFor(() => _telemetry.GetSendTime() == 1, 15));
