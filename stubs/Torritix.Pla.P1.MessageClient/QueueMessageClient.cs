@@ -11,7 +11,7 @@ namespace Torritix.Pla.P1.MessageClient
 {
     public class QueueMessageClient
     {
-        public const string API_KEY_HEADER = "apikey";
+        private const string API_KEY_HEADER = "apikey";
 
         private readonly MessageClientConfiguration _config;
         private readonly Func<string, string> _messageHelper;

@@ -98,6 +98,7 @@ namespace TelemetryWrapper.Tests
     {
         public const string ApiKey = "test-key";
         public readonly string EventFolder = Path.Combine(Path.GetTempPath(), "TelemetryTests" + Guid.NewGuid().ToString("N"));
+        public string LastStatusFile => Path.Combine(EventFolder, "LastStatus.dat");
         public readonly StandInServer Service = new StandInServer(ApiKey);
         public readonly StandInServer Proxy = new StandInServer(ApiKey);
         public readonly StandInServer Refusing = new StandInServer("other-key");
@@ -126,7 +127,7 @@ namespace TelemetryWrapper.Tests
                 { TelemetryConstants.CONFIG_SECRET_KEY_NAME, "secret" },
                 { TelemetryConstants.CONFIG_WEB_SVC_END_POINT, "http://127.0.0.1:" + Service.Port + "/" },
                 { TelemetryConstants.CONFIG_OUT_FOLDER_PATH, EventFolder },
-                { TelemetryConstants.CONFIG_LAST_POSTED_FILE_NAME, Path.Combine(EventFolder, "LastStatus.dat") },
+                { TelemetryConstants.CONFIG_LAST_POSTED_FILE_NAME, LastStatusFile },
                 { TelemetryConstants.APP_ENUM_NAME, "PostOnce" },
                 { TelemetryConstants.CONFIG_MAX_EVENT_COUNT_NAME, "100" },
                 { TelemetryConstants.CONFIG_MAX_POST_EVENT_COUNT_NAME, "50" }

@@ -55,7 +55,7 @@ namespace TelemetryWrapper.Tests
             Assert.True(_telemetry.AddEvent(new PowerStatus { State = "off" }));
             Assert.False(_telemetry.AddEvent(new EmptyStatus()));
 
-            var restarted = new LastStatus(Path.Combine(_fixture.EventFolder, "LastStatus.dat"));
+            var restarted = new LastStatus(_fixture.LastStatusFile);
             Assert.True(restarted.IsSameAsLastStatus("PowerStatus", new List<KeyPair> { new KeyPair { Key = "State", Value = "off" } }));
         }
 

@@ -45,8 +45,7 @@ namespace TelemetryWrapper.CoreData
             lock (_mutex)
             {
                 EventStatus last = _statusList.Find(s => s.EventName == eventName);
-                if (last != null && last.Fields.Count == fields.Count
-                    && !last.Fields.Where((p, i) => p.Key != fields[i].Key || p.Value != fields[i].Value).Any())
+                if (last != null && last.Fields.Select(p => (p.Key, p.Value)).SequenceEqual(fields.Select(p => (p.Key, p.Value))))
                 {
                     return true;
                 }
