@@ -98,7 +98,8 @@ namespace TelemetryWrapper.Tests
     {
         public const string ApiKey = "test-key";
         public readonly string EventFolder = Path.Combine(Path.GetTempPath(), "TelemetryTests" + Guid.NewGuid().ToString("N"));
-        public string LastStatusFile => Path.Combine(EventFolder, "LastStatus.dat");
+        public const string LastStatusFileName = "LastStatus.dat";
+        public string LastStatusFile => Path.Combine(EventFolder, LastStatusFileName);
         public readonly StandInServer Service = new StandInServer(ApiKey);
         public readonly StandInServer Proxy = new StandInServer(ApiKey);
         public readonly StandInServer Refusing = new StandInServer("other-key");
@@ -106,31 +107,40 @@ namespace TelemetryWrapper.Tests
 
         public TelemetryFixture()
         {
-            Directory.CreateDirectory(EventFolder);
-            foreach (string id in new[] { "stored1", "stored2" })
-            {
-                File.WriteAllText(Path.Combine(EventFolder, id + "Stored.xml"), "<Event><EventID>" + id + "</EventID><EventName>Stored</EventName>"
-                    + "<Fields><Field><Name>origin</Name><Value>" + id + "</Value></Field></Fields></Event>");
-            }
+            StoreEvents(EventFolder, "stored1", "stored2");
             TelemetryService telemetry = TelemetryService.Instance;
             AddedBeforeInit = telemetry.AddEvent(new LaunchEvent { User = "early" });
-            InitWithEmptyKey = telemetry.Init(AgentEnum.PLATINUM, Config(TelemetryConstants.CONFIG_API_KEY_NAME, ""));
-            InitWithNone = telemetry.Init(AgentEnum.NONE, Config());
-            Initialized = telemetry.Init(AgentEnum.PLATINUM, Config());
+            InitWithEmptyKey = telemetry.Init(AgentEnum.PLATINUM, Config(Service.Port, EventFolder, TelemetryConstants.CONFIG_API_KEY_NAME, ""));
+            InitWithNone = telemetry.Init(AgentEnum.NONE, Config(Service.Port, EventFolder));
+            Initialized = telemetry.Init(AgentEnum.PLATINUM, Config(Service.Port, EventFolder));
         }
 
-        private Dictionary<string, string> Config(string key = null, string value = null)
+        /// <summary>
+        /// leaves events in the folder as a former run would; each event's field "origin" holds its id
+        /// </summary>
+        public static void StoreEvents(string folder, params string[] ids)
+        {
+            Directory.CreateDirectory(folder);
+            foreach (string id in ids)
+            {
+                File.WriteAllText(Path.Combine(folder, id + "Stored.xml"), "<Event><EventID>" + id + "</EventID><EventName>Stored</EventName>"
+                    + "<Fields><Field><Name>origin</Name><Value>" + id + "</Value></Field></Fields></Event>");
+            }
+        }
+
+        /// <summary>
+        /// a full config without the event count limits, so their defaults hold
+        /// </summary>
+        public static Dictionary<string, string> Config(int port, string eventFolder, string key = null, string value = null)
         {
             var config = new Dictionary<string, string>
             {
                 { TelemetryConstants.CONFIG_API_KEY_NAME, ApiKey },
                 { TelemetryConstants.CONFIG_SECRET_KEY_NAME, "secret" },
-                { TelemetryConstants.CONFIG_WEB_SVC_END_POINT, "http://127.0.0.1:" + Service.Port + "/" },
-                { TelemetryConstants.CONFIG_OUT_FOLDER_PATH, EventFolder },
-                { TelemetryConstants.CONFIG_LAST_POSTED_FILE_NAME, LastStatusFile },
-                { TelemetryConstants.APP_ENUM_NAME, "PostOnce" },
-                { TelemetryConstants.CONFIG_MAX_EVENT_COUNT_NAME, "100" },
-                { TelemetryConstants.CONFIG_MAX_POST_EVENT_COUNT_NAME, "50" }
+                { TelemetryConstants.CONFIG_WEB_SVC_END_POINT, "http://127.0.0.1:" + port + "/" },
+                { TelemetryConstants.CONFIG_OUT_FOLDER_PATH, eventFolder },
+                { TelemetryConstants.CONFIG_LAST_POSTED_FILE_NAME, Path.Combine(eventFolder, LastStatusFileName) },
+                { TelemetryConstants.APP_ENUM_NAME, "PostOnce" }
             };
             if (key != null)
             {

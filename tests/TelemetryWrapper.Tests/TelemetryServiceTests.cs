@@ -1,15 +1,17 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Xml.Linq;
 using TelemetryWrapper.CoreData;
+using TelemetryWrapper.TelemetryBackend;
 using Xunit;
 
 namespace TelemetryWrapper.Tests
 {
     /// <summary>
-    /// the jobs in the order a caller meets them; the first posting round runs while they add events, Stop comes last
+    /// the jobs in the order a caller meets them; the first posting round runs while they add events, Stop ends the shared service and the post limit gets a service of its own
     /// </summary>
     [TestCaseOrderer("TelemetryWrapper.Tests.ByNameOrderer", "TelemetryWrapper.Tests")]
     public class TelemetryServiceTests : IClassFixture<TelemetryFixture>
@@ -125,6 +127,32 @@ namespace TelemetryWrapper.Tests
             _telemetry.Stop();
             Task waitToStop = Task.Run(() => _telemetry.WaitToStop());
             Assert.Same(waitToStop, await Task.WhenAny(waitToStop, Task.Delay(5000)));
+        }
+
+        [Fact]
+        public void T11_PostingEndsOnceThePostLimitIsPassed()
+        {
+            string folder = Path.Combine(_fixture.EventFolder, "limited");
+            TelemetryFixture.StoreEvents(folder, "limited1", "limited2", "limited3");
+            AppDomain domain = AppDomain.CreateDomain("PostLimit", null, AppDomain.CurrentDomain.SetupInformation);
+            domain.SetData("port", _fixture.Service.Port);
+            domain.SetData("folder", folder);
+            domain.DoCallBack(PostStoredEventsWithPostLimitOne);
+            AppDomain.Unload(domain);
+            Assert.True(_fixture.Service.Received("origin=limited"));
+            Assert.InRange(Directory.GetFiles(folder, "limited*").Length, 1, 2);
+        }
+
+        /// <summary>
+        /// Inits a service of its own in a new application domain on the stored events of its folder and waits for the posting round
+        /// </summary>
+        private static void PostStoredEventsWithPostLimitOne()
+        {
+            AppDomain domain = AppDomain.CurrentDomain;
+            TelemetryService telemetry = TelemetryService.Instance;
+            telemetry.Init(AgentEnum.PLATINUM, TelemetryFixture.Config((int)domain.GetData("port"), (string)domain.GetData("folder"),
+                TelemetryConstants.CONFIG_MAX_POST_EVENT_COUNT_NAME, "1"));
+            TelemetryFixture.WaitFor(() => telemetry.GetSendTime() == 1, 15);
         }
     }
 }

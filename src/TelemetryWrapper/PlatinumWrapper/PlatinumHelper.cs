@@ -124,12 +124,18 @@ namespace TelemetryWrapper.PlatinumWrapper
                     string maxEventCountStr = "0";
                     configData.TryGetValue(CONFIG_MAX_EVENT_COUNT_NAME, out maxEventCountStr);
                     int maxEventCount = 0;
-                    int.TryParse(maxEventCountStr, out maxEventCount);
+                    if (!int.TryParse(maxEventCountStr, out maxEventCount))
+                    {
+                        maxEventCount = CONFIG_MAX_EVENT_COUNT_VALUE;
+                    }
                     MaxEventCount = maxEventCount;
                     string maxPostEvtCount = "0";
                     configData.TryGetValue(CONFIG_MAX_POST_EVENT_COUNT_NAME, out maxPostEvtCount);
                     int maxPostEventCount = 0;
-                    int.TryParse(maxPostEvtCount, out maxPostEventCount);
+                    if (!int.TryParse(maxPostEvtCount, out maxPostEventCount))
+                    {
+                        maxPostEventCount = CONFIG_MAX_POST_EVENT_COUNT_VALUE;
+                    }
                     MaxPostEventCount = maxPostEventCount;
 
                     string maxPostTimeout = "0";
@@ -390,7 +396,7 @@ namespace TelemetryWrapper.PlatinumWrapper
                 {
                     try
                     {
-                        while (_eventQueue.QueueCount > 0 && MaxEventCount > 0 && PostedEventCount <= MaxEventCount && IsInPostWork && SystemInfo.hasConnection())
+                        while (_eventQueue.QueueCount > 0 && MaxPostEventCount > 0 && PostedEventCount <= MaxPostEventCount && IsInPostWork && SystemInfo.hasConnection())
                         {
                             EventModel dumped = new EventModel();
                             if (_eventQueue.TryDequeue(out dumped) && dumped != null)
