@@ -189,8 +189,7 @@ namespace TelemetryWrapper.PlatinumWrapper
         {
             try
             {
-                Func<string, string> helperDelegate = new Func<string, string>(DummyHelper);
-                _platinumClient = QueueMessageClient.GetInstance(msgConfig, helperDelegate);
+                _platinumClient = QueueMessageClient.GetInstance(msgConfig, DummyHelper);
                 _platinumClient.ScheduleStart();
             }
             catch (ArgumentException argEx)
