@@ -11,7 +11,7 @@ using Xunit;
 namespace TelemetryWrapper.Tests
 {
     /// <summary>
-    /// the jobs in the order a caller meets them; the first posting round runs while they add events, Stop ends the shared service and the post limit gets a service of its own
+    /// the service's uses in the order a caller meets them; the first posting round runs while they add events, Stop ends the shared service and the post limit gets a service of its own
     /// </summary>
     [TestCaseOrderer("TelemetryWrapper.Tests.ByNameOrderer", "TelemetryWrapper.Tests")]
     public class TelemetryServiceTests : IClassFixture<TelemetryFixture>
